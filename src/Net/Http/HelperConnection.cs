@@ -19,14 +19,14 @@ namespace XDM.Net.Http {
         public Connection c;
         public bool stop;
         public String fileName;
-        public Credential credential;
+        public NetCredential credential;
         public int timeout;
         public DownloadInterceptInfo info;
         bool useDefaultClient;
 
 
         public HelperConnection(XDMConfig config, long start, long length, String url,
-            HelpListener l, Connection c, String fileName, int timeout, DownloadInterceptInfo info, Credential credential, bool useDefaultClient
+            HelpListener l, Connection c, String fileName, int timeout, DownloadInterceptInfo info, NetCredential credential, bool useDefaultClient
             ) {
             this.config = config;
             this.start = start;

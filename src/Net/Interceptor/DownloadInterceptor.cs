@@ -144,7 +144,7 @@ namespace XDM.Net.Interceptor
                 
                 if (string.IsNullOrEmpty(url) ==false)
                 {                    
-                    InterceptInfo info = new InterceptInfo();
+                    DownloadInterceptInfo info = new DownloadInterceptInfo();
                     info.url = url;
                     info.referer = referer;
                     ArrayList cook1 = new ArrayList();
@@ -153,7 +153,7 @@ namespace XDM.Net.Interceptor
                         cook1.Add(cookies);
                     }
                     info.cookies = cook1;
-                    downloadManager.InterceptCallback(info);
+                    downloadManager.InterceptDownload(info, null);
                 }
                 try
                 {
@@ -316,7 +316,7 @@ namespace XDM.Net.Interceptor
                 }
                 for (int i = 0; i < al.Count; i++)
                 {
-                    media_grabber.MediaCaptured((String)al[i], "unknown","unknown","",new ArrayList());
+                    media_grabber.MediaCaptured(Utils.XDMUtils.GetFileName((String)al[i]), (String)al[i], "unknown", "unknown", "", null, new ArrayList(), false);
                 }
                 if(al.Count >0)
                     media_grabber.ShowNotification();
@@ -367,7 +367,7 @@ namespace XDM.Net.Interceptor
                     }
                     else
                     {
-                        XDM.InterceptInfo info = new InterceptInfo();
+                        DownloadInterceptInfo info = new DownloadInterceptInfo();
                         info.url = link;
                         if (string.IsNullOrEmpty(referer) == false)
                         {
@@ -399,7 +399,7 @@ namespace XDM.Net.Interceptor
                             }
                             catch (Exception) { }
                             if (!blocked)
-                                downloadManager.InterceptCallback(info);
+                                downloadManager.InterceptDownload(info, null);
                         }
                     }
                 }
@@ -1013,7 +1013,7 @@ namespace XDM.Net.Interceptor
                                             if (BrowserList.IsCapturing(exe))
                                             {
                                                 System.Console.WriteLine("Intercepting download url: " + url);
-                                                InterceptInfo info = new InterceptInfo();
+                                                DownloadInterceptInfo info = new DownloadInterceptInfo();
                                                 info.url = url;
                                                 info.cookies = localCookies;
                                                 info.ua = ua;
@@ -1023,7 +1023,7 @@ namespace XDM.Net.Interceptor
                                                 {
                                                     System.Console.WriteLine("Intercepting download url: " + url);
 
-                                                    downloadManager.InterceptCallback(info);
+                                                    downloadManager.InterceptDownload(info, null);
                                                     WriteString(local, "HTTP/1.1 204 No Content\r\nConnection: Close\r\n\r\n");
                                                     System.Console.WriteLine("Closing local stream");
                                                     local.Flush();
@@ -1036,7 +1036,7 @@ namespace XDM.Net.Interceptor
                                         else
                                         {
                                             System.Console.WriteLine("Intercepting download url: " + url);
-                                            InterceptInfo info = new InterceptInfo();
+                                            DownloadInterceptInfo info = new DownloadInterceptInfo();
                                             info.url = url;
                                             info.cookies = localCookies;
                                             info.ua = ua;
@@ -1046,7 +1046,7 @@ namespace XDM.Net.Interceptor
                                             {
                                                 System.Console.WriteLine("Intercepting download url: " + url);
 
-                                                downloadManager.InterceptCallback(info);
+                                                downloadManager.InterceptDownload(info, null);
                                                 WriteString(local, "HTTP/1.1 204 No Content\r\nConnection: Close\r\n\r\n");
                                                 System.Console.WriteLine("Closing local stream");
                                                 local.Close();
@@ -1065,7 +1065,7 @@ namespace XDM.Net.Interceptor
                                         {
                                             try
                                             {
-                                                media_grabber.MediaCaptured(url, ctype, (length > 0 ? Utils.XDMUtils.GetFormattedLength(length) : "") ?? "", refer, localCookies);
+                                                media_grabber.MediaCaptured(Utils.XDMUtils.GetFileName(url), url, ctype, (length > 0 ? Utils.XDMUtils.GetFormattedLength(length) : "") ?? "", refer, ua, localCookies, false);
                                                 media_grabber.ShowNotification();
                                             }
                                             catch (Exception ex)
@@ -1133,7 +1133,7 @@ namespace XDM.Net.Interceptor
                                 for (int i = 0; i < yth.Count; i++)
                                 {
                                     XDM.Net.YouTube.YouTubeVideoInfo yt2 = (XDM.Net.YouTube.YouTubeVideoInfo)yth[i];
-                                    media_grabber.MediaCaptured(yt2.url, yt2.type, yt2.quality, url, localCookies);
+                                    media_grabber.MediaCaptured(Utils.XDMUtils.GetFileName(yt2.url), yt2.url, yt2.type, yt2.quality, url, ua, localCookies, false);
                                 }
                                 media_grabber.ShowNotification();
                             fout.Close();
@@ -1334,7 +1334,7 @@ namespace XDM.Net.Interceptor
                     return;
                 }
                 String clhost = clientHost.Substring(0, idx);
-                clientPort = short.Parse(clientHost.Substring(idx + 1));
+                clientPort = int.Parse(clientHost.Substring(idx + 1));
 
                 String line;
                 //read til the end of request line

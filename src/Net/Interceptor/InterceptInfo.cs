@@ -5,7 +5,7 @@ namespace XDM.Net.Interceptor {
 	/// <summary>
 	/// Holds request details captured for one intercepted download.
 	/// </summary>
-	public struct InterceptInfo {
+	public struct DownloadInterceptInfo {
 		public string url;
 		public ArrayList cookies;
 		public string referer;
