@@ -27,7 +27,7 @@ namespace XDM.Gui
         TcpListener listener;
         XDMDownloadListView list = new XDMDownloadListView();
         List<XDMDownloadListViewItem> entries = new List<XDMDownloadListViewItem>();
-        ArrayList objects = ArrayList.Synchronized(new ArrayList());
+        ArrayList objects = new ArrayList();
         // A blank placeholder for each download's icon.
         static Image icon = new Bitmap(32, 32);
 
@@ -222,15 +222,7 @@ namespace XDM.Gui
             {
                 try
                 {
-                    HTTPClient client;
-                    if (!config.useSystemProxy)
-                    {
-                        client = new XDMHTTPClient(yturl, null, config);
-                    }
-                    else
-                    {
-                        client = new DefaultHTTPClient(yturl, null, config);
-                    }
+                    HTTPClient client = XDMHTTPClient.Create(yturl, null, config);
                     client.GetResponse();
                     ArrayList streams = new JSONParser().List(client.GetStream());
                     client.Close();

@@ -55,15 +55,7 @@ namespace XDM.Net
             HTTPClient client = null;
             try
             {
-                // The same choice of client as HelperConnection's.
-                if (!config.useSystemProxy)
-                {
-                    client = new XDMHTTPClient(url, credential, config);
-                }
-                else
-                {
-                    client = new DefaultHTTPClient(url, credential, config);
-                }
+                client = XDMHTTPClient.Create(url, credential, config);
                 if (!String.IsNullOrEmpty(info.referer))
                 {
                     client.SetReferer(info.referer);

@@ -29,6 +29,19 @@ namespace XDM.Net.Http
             }
         }
 
+        /// <summary>
+        /// The client that HelperConnection chooses: through the system proxy where
+        /// useSystemProxy is set, direct otherwise.
+        /// </summary>
+        public static HTTPClient Create(string url, NetCredential credential, XDMConfig config)
+        {
+            if (config.useSystemProxy)
+            {
+                return new DefaultHTTPClient(url, credential, config);
+            }
+            return new XDMHTTPClient(url, credential, config);
+        }
+
         public void SetUserAgent(string ua)
         {
             request.UserAgent = ua;
