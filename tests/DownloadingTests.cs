@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using XDM.Gui;
+using XDM.Net;
 using XDM.Net.Interceptor;
 using Xunit;
 
@@ -173,6 +174,18 @@ namespace XDM.Tests
             Assert.Equal("twice_1.zip", second.title);
             Assert.Equal(app.Server.Files["tiny.zip"], Saved(second));
             Assert.Equal(app.Server.Files["a.zip"], File.ReadAllBytes(Path.Combine(app.Config.Dest_dir, "twice.zip")));
+
+            app.Config.dupAction = XDMConfig.OVERWRITE;
+            try
+            {
+                var third = Download("/files/tiny.zip", "twice.zip");
+                Assert.Equal("twice.zip", third.title);
+                Assert.Equal(app.Server.Files["tiny.zip"], Saved(third));
+            }
+            finally
+            {
+                app.Config.dupAction = XDMConfig.PROMPT;
+            }
         }
     }
 }
