@@ -109,21 +109,23 @@ namespace XDM.Gui
         {
             XDMDownloadListViewItem item = (XDMDownloadListViewItem)e.Item;
             var g = e.Graphics;
+            // Mono hands over bounds only as large as the item's text; the tile has TileSize.
+            var bounds = new Rectangle(e.Bounds.Location, TileSize);
 
             // The background goes down first, and the selection fill after it covers the grey used
             // for hidden entries.
             if (item.item != null && item.item.hidden)
             {
-                g.FillRectangle(hiddenBgBrush, e.Bounds);
+                g.FillRectangle(hiddenBgBrush, bounds);
             }
             else
             {
-                g.FillRectangle(Brushes.White, e.Bounds);
+                g.FillRectangle(Brushes.White, bounds);
             }
 
             if ((e.State & ListViewItemStates.Selected) != 0)
             {
-                e.Graphics.FillRectangle(focusBrush, e.Bounds);
+                e.Graphics.FillRectangle(focusBrush, bounds);
             }
 
             if (item.icon != null)
@@ -132,32 +134,32 @@ namespace XDM.Gui
                 // at Left + 42 and Top + 18.
                 var left = 30 - item.icon.Width / 2;
                 var top = 30 - item.icon.Height / 2;
-                e.Graphics.DrawImageUnscaled(item.icon, e.Bounds.Left + left + 28, e.Bounds.Top + top + 4);
+                e.Graphics.DrawImageUnscaled(item.icon, bounds.Left + left + 28, bounds.Top + top + 4);
                 if (item.item != null && item.item.queued)
                 {
                     // The queue badge sits at left + 44 and top + 49, low and to the right of the
                     // icon. It appears only when an icon exists.
-                    e.Graphics.DrawImageUnscaled(XDM.Properties.Resources.q, e.Bounds.Left + left + 8 + 36,
-                        e.Bounds.Top + top + 4 + 45);
+                    e.Graphics.DrawImageUnscaled(XDM.Properties.Resources.q, bounds.Left + left + 8 + 36,
+                        bounds.Top + top + 4 + 45);
                 }
             }
 
-            e.Graphics.DrawLine(Pens.LightGray, e.Bounds.Left + 10, e.Bounds.Y + e.Bounds.Height, e.Bounds.Width - 10, e.Bounds.Y + e.Bounds.Height);
+            e.Graphics.DrawLine(Pens.LightGray, bounds.Left + 10, bounds.Y + bounds.Height, bounds.Width - 10, bounds.Y + bounds.Height);
 
             //title
-            var titleRect = new Rectangle(e.Bounds.Left + 75 + 20, e.Bounds.Top + 10, e.Bounds.Width - 95 - 30, 25);
+            var titleRect = new Rectangle(bounds.Left + 75 + 20, bounds.Top + 10, bounds.Width - 95 - 30, 25);
             TextRenderer.DrawText(e.Graphics, item.title, titleFont, titleRect, Color.Black, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 
             //status
-            var statusRect = new Rectangle(e.Bounds.Left + 75 + 20, e.Bounds.Top + 35, e.Bounds.Width - 100 - 64, 30);
+            var statusRect = new Rectangle(bounds.Left + 75 + 20, bounds.Top + 35, bounds.Width - 100 - 64, 30);
             TextRenderer.DrawText(e.Graphics, item.status, statusFont, statusRect, statColor, TextFormatFlags.SingleLine);
 
             //date
             var dateWidth = (int)e.Graphics.MeasureString(item.date, statusFont).Width + 5;
             // The date is right-aligned with a 26 px margin. Its width is the measured text plus 5
             // px of padding.
-            var dateRect = new Rectangle(e.Bounds.Left + e.Bounds.Width - dateWidth - 26,
-                                    e.Bounds.Top + 35, dateWidth, 30);
+            var dateRect = new Rectangle(bounds.Left + bounds.Width - dateWidth - 26,
+                                    bounds.Top + 35, dateWidth, 30);
 
             TextRenderer.DrawText(e.Graphics, item.date, statusFont, dateRect, statColor, TextFormatFlags.SingleLine);
         }
