@@ -194,6 +194,7 @@ namespace XDM.Tests
         {
             using (var c = new TcpClient("127.0.0.1", 9614))
             {
+                c.ReceiveTimeout = 20000;
                 var s = c.GetStream();
                 var b = Encoding.ASCII.GetBytes(request);
                 s.Write(b, 0, b.Length);
@@ -289,7 +290,7 @@ namespace XDM.Tests
                         }
                         Requests.Enqueue(all.ToString());
                         byte[] body = new byte[headers.ContainsKey("Content-Length") ? int.Parse(headers["Content-Length"]) : 0];
-                        for (int n = 0; n < body.Length;) n += s.Read(body, n, body.Length - n);
+                        for (int n = 0, r = 1; n < body.Length && r > 0; n += r) r = s.Read(body, n, body.Length - n);
                         Respond(s, line.Split(' ')[0], new Uri(new Uri(Url("/")), line.Split(' ')[1]).PathAndQuery, headers, body);
                     }
                 }

@@ -88,9 +88,37 @@ namespace XDM.Tests
             Assert.StartsWith("HTTP/1.1 200 OK", head);
             Assert.EndsWith("\r\n\r\n", head);
 
-            string post = App.Send("POST " + app.Server.Url("/post") + " HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: text/plain\r\nContent-Length: 9\r\n\r\nname=post");
+            string postHead = "POST " + app.Server.Url("/post") + " HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: text/plain\r\n";
+            string post = App.Send(postHead + "Content-Length: 9\r\n\r\nname=post");
             Assert.StartsWith("HTTP/1.1 200 OK", post);
             Assert.EndsWith("\r\n\r\nname=post", post);
+
+            // An empty body, and a body with no length that is longer than one 8 KB read.
+            Assert.StartsWith("HTTP/1.1 200 OK", App.Send(postHead + "Content-Length: 0\r\n\r\n"));
+            string body = new string('x', 20000);
+            Assert.EndsWith("\r\n\r\n" + body, App.Send(postHead + "\r\n" + body));
+        }
+
+        [Fact]
+        public void PostBodyCutShortEndsTheRequest()
+        {
+            int timeOut = app.Config.timeOut;
+            app.Config.timeOut = 1500;
+            try
+            {
+                using (var c = new TcpClient("127.0.0.1", 9614))
+                {
+                    var b = Encoding.ASCII.GetBytes("POST " + app.Server.Url("/post") + " HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: 100\r\n\r\nname=post");
+                    c.GetStream().Write(b, 0, b.Length);
+                    c.Client.Shutdown(SocketShutdown.Send);
+                    Assert.True(c.Client.Poll(20000000, SelectMode.SelectRead), "no answer");
+                    Assert.StartsWith("HTTP/1.1 502 Bad Gateway", new StreamReader(c.GetStream(), Encoding.ASCII).ReadToEnd());
+                }
+            }
+            finally
+            {
+                app.Config.timeOut = timeOut;
+            }
         }
 
         [Fact]

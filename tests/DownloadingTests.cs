@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Windows.Forms;
 using XDM.Gui;
 using XDM.Net;
+using XDM.Net.Http;
 using XDM.Net.Interceptor;
 using Xunit;
 
@@ -56,6 +57,19 @@ namespace XDM.Tests
             Assert.Equal(new[] { "Range: bytes=0-", "Range: bytes=0-", "Range: bytes=125000-", "Range: bytes=875000-" },
                 RangesAsked("/files/ranged.bin").Where(r => r == "Range: bytes=0-" || r.EndsWith("=125000-") || r.EndsWith("=875000-")).OrderBy(r => r, System.StringComparer.Ordinal).ToArray());
             Assert.Equal(9, RangesAsked("/files/ranged.bin").Length);
+        }
+
+        [Fact]
+        public void RangePastTwoGigabytesIsAskedFromItsStart()
+        {
+            string url = app.Server.Url("/files/a.zip");
+            new HelperConnection(app.Config, 3000000000L, 10, url, null, new Connection(), "a.zip",
+                app.Config.timeOut, new DownloadInterceptInfo(), null, false).Run();
+            Assert.Contains("Range: bytes=3000000000-", RangesAsked("/files/a.zip"));
+
+            // The same range asked by a browser through the proxy.
+            App.Send("GET " + app.Server.Url("/files/page.html") + " HTTP/1.1\r\nHost: 127.0.0.1\r\nRange: bytes=3000000000-\r\n\r\n");
+            Assert.Contains("Range: bytes=3000000000-", RangesAsked("/files/page.html"));
         }
 
         [Fact]

@@ -503,6 +503,7 @@ namespace XDM.Gui
         private void dontCaptureDownloadsFromThisAddressToolStripMenuItem_Click(object sender, EventArgs e)
         {
             this.SkipDownload();
+            _Dispose();
         }
 
         /// <summary>
@@ -552,7 +553,7 @@ namespace XDM.Gui
 
         private void button11_Click(object sender, EventArgs e)
         {
-            this.Close();
+            _Dispose();
         }
 
         private void toolStripMenuItem1_Click(object sender, EventArgs e)

@@ -27,15 +27,17 @@ namespace XDM.Utils
                 p.StartInfo.Arguments = this.Arguments + " \"" + file + "\"";                
                 p.Start();
                 Logger.Log("Scan process started");
+                p.Dispose();
 
-            }catch(Exception)
+            }catch(Exception ex)
             {
+                Logger.Log(ex);
             }
         }
 
         public void StartScan()
         {            
-            // Scan runs on its own thread; any failure to start the process is swallowed there, so
+            // Scan runs on its own thread; any failure to start the process is logged there, so
             // the caller never sees an error.
             Thread t = new Thread(new ThreadStart(Scan));
             t.Start();

@@ -8,9 +8,9 @@ namespace XDM.Net.Http
 		void SetUserAgent(string ua);
 		void SetReferer(string referer);
 		/// <summary>
-		/// Sets an integer range value for the request; call before GetResponse.
+		/// Sets the range start for the request; call before GetResponse.
 		/// </summary>
-		void SetRange(int r);
+		void SetRange(long r);
 		void AddCookies(ArrayList cookies);
 		/// <summary>
 		/// Sends the request; the getters below read from the response it obtains.

@@ -73,9 +73,8 @@ namespace XDM.Net.Http {
                     webclient.SetUserAgent(info.ua);
                 }
                 if (this.length > 0) {
-                    // Only the start offset is sent and it is cast to int, so offsets above
-                    // int.MaxValue are truncated; the loop below limits the bytes read to length.
-                    webclient.SetRange((int)this.start);
+                    // Only the start offset is sent; the loop below limits the bytes read to length.
+                    webclient.SetRange(this.start);
                 }
                 webclient.AddCookies(info.cookies);
                 webclient.GetResponse();

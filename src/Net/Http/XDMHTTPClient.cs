@@ -55,7 +55,7 @@ namespace XDM.Net.Http
         /// <summary>
         /// Asks for the bytes from r to the end.
         /// </summary>
-        public void SetRange(int r)
+        public void SetRange(long r)
         {
             request.AddRange(r);
         }

@@ -202,12 +202,13 @@ namespace XDM.Net.Interceptor
                     if (string.IsNullOrEmpty(param))
                         break;
                 }
+                FileStream fin = null;
                 try
                 {                    
                     String file = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "xdm.crx");
-                    MessageBox.Show("Sending crx " + file);
+                    System.Console.WriteLine("Sending crx " + file);
 
-                    FileStream fin = new FileStream(file, FileMode.Open);
+                    fin = new FileStream(file, FileMode.Open);
                     byte[] buf = new byte[8 * 1024];
                     WriteString(local, "HTTP/1.1 200 OK\r\n" +
                             "Connection: close\r\n" +
@@ -228,6 +229,11 @@ namespace XDM.Net.Interceptor
                 {
                         WriteString(local, "HTTP/1.0 404 Not Found\r\n\r\n");
                     local.Close();
+                }
+                finally
+                {
+                    if (fin != null)
+                        fin.Close();
                 }
                 client.Close();
             }
@@ -552,14 +558,14 @@ namespace XDM.Net.Interceptor
                 System.Console.WriteLine("Sending post data of size: " + toread);                
                 while (true)
                 {
-                    if (content_length > 0)
+                    if (content_length >= 0)
                     {
                         if (toread == 0)
                             break;
 
                         int rd = buf.Length > toread ? (int)toread : buf.Length;
                         int bytes = local.Read(buf, 0, rd);
-                        if (bytes == -1)
+                        if (bytes <= 0)
                             break;
 
                         remoteup.Write(buf, 0, bytes);
@@ -572,8 +578,8 @@ namespace XDM.Net.Interceptor
                         if (av == 0)
                             break;
 
-                        int bytes = local.Read(buf, 0, av);
-                        if (bytes == -1)
+                        int bytes = local.Read(buf, 0, Math.Min(av, buf.Length));
+                        if (bytes <= 0)
                             break;
 
                         remoteup.Write(buf, 0, bytes);
@@ -818,7 +824,7 @@ namespace XDM.Net.Interceptor
                             if (p.Length == 1)
                             {
                                 System.Console.WriteLine("Parsing range: " + p[0]);
-                                request.AddRange(int.Parse(p[0].Trim()));
+                                request.AddRange(long.Parse(p[0].Trim()));
                             }
                             if (p.Length == 2)
                             {
@@ -827,17 +833,17 @@ namespace XDM.Net.Interceptor
                                 if (string.IsNullOrEmpty(r2))
                                 {
                                     System.Console.WriteLine("Adding r1: " + r1);
-                                    request.AddRange(int.Parse(r1));
+                                    request.AddRange(long.Parse(r1));
                                 }
                                 else if (string.IsNullOrEmpty(r1))
                                 {
                                     System.Console.WriteLine("Adding 0-r2: " + r2);
-                                    request.AddRange(0, int.Parse(r2));
+                                    request.AddRange(0, long.Parse(r2));
                                 }
                                 else
                                 {
                                     System.Console.WriteLine("Adding r1-r2: " + r1 + "-" + r2);
-                                    request.AddRange(int.Parse(r1), int.Parse(r2));
+                                    request.AddRange(long.Parse(r1), long.Parse(r2));
                                 }
                                 System.Console.WriteLine("Parsing range: " + r1 + " , " + r2);
                             }
@@ -1144,6 +1150,11 @@ namespace XDM.Net.Interceptor
                     {
                         System.Console.WriteLine(ex);
                         Close();
+                        if (fout != null)
+                        {
+                            fout.Close();
+                            File.Delete(tmpfile);
+                        }
                     }
                 }
                 catch (Exception ex)

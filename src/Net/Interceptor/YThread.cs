@@ -31,7 +31,7 @@ namespace XDM.Net.Interceptor {
 				for (int i = 0; i < found.Count; i++) {
 					XDM.Net.YouTube.YouTubeVideoInfo info = (XDM.Net.YouTube.YouTubeVideoInfo)found[i];
 					// Every stream found is reported with the same referer and cookies.
-					mg.MediaCaptured(info.url, info.type, info.quality, referer, cookies);
+					mg.MediaCaptured(Utils.XDMUtils.GetFileName(info.url), info.url, info.type, info.quality, referer, null, cookies, false);
 				}
 
 				Console.WriteLine("========JSON PARSER FINISHED=======");
