@@ -52,8 +52,8 @@ namespace XDM.Net {
 
         public static int PROMPT = 10, AUTO_RENAME = 20, RESUME_OR_OPEN = 30, OVERWRITE = 40;
         public int TcpBufferSize = 8192;
-        public int maxConn = (int)(8);
-        public int timeOut = (int)(1000 * 60 * 1);
+        public int maxConn = 8;
+        public int timeOut = 1000 * 60 * 1;
         public bool Compress = true;
         public IDownloadManager mgr;
 
@@ -116,9 +116,9 @@ namespace XDM.Net {
                 if (f.ReadBoolean()) {
                     // The count is stored as a 16-bit value, so lists longer than 32767 entries do
                     // not round-trip.
-                    int z = f.ReadInt16();
-                    this.FileTypes = new String[z];
-                    for (int i = 0; i < z; i++) {
+                    int count = f.ReadInt16();
+                    this.FileTypes = new String[count];
+                    for (int i = 0; i < count; i++) {
                         this.FileTypes[i] = f.ReadString();
                     }
                 } else {
@@ -149,13 +149,13 @@ namespace XDM.Net {
                 BrowserInt = f.ReadBoolean();
                 EnableScheduler = f.ReadBoolean();
 
-                long sbin = f.ReadInt64();
-                long stbin = f.ReadInt64();
+                long startBinary = f.ReadInt64();
+                long stopBinary = f.ReadInt64();
 
                 // ToBinary and FromBinary keep the DateTime kind, so a local schedule time reloads
                 // as local.
-                StartSchedule = DateTime.FromBinary(sbin);
-                Stopschedule = DateTime.FromBinary(stbin);
+                StartSchedule = DateTime.FromBinary(startBinary);
+                Stopschedule = DateTime.FromBinary(stopBinary);
 
                 this.RunOnStartup = f.ReadBoolean();
 
@@ -234,15 +234,15 @@ namespace XDM.Net {
 
                 // Null and empty are both written as absent so BinaryWriter.Write never receives a
                 // null string.
-                bool b1 = !(String.IsNullOrEmpty(this.ScanPath));
-                f.Write(b1);
-                if (b1) {
+                bool hasScanPath = !String.IsNullOrEmpty(this.ScanPath);
+                f.Write(hasScanPath);
+                if (hasScanPath) {
                     f.Write(this.ScanPath);
                 }
 
-                bool b2 = !(String.IsNullOrEmpty(this.ScanArg));
-                f.Write(b2);
-                if (b2) {
+                bool hasScanArg = !String.IsNullOrEmpty(this.ScanArg);
+                f.Write(hasScanArg);
+                if (hasScanArg) {
                     f.Write(this.ScanArg);
                 }
 
@@ -251,10 +251,8 @@ namespace XDM.Net {
                 f.Write(this.BrowserInt);
                 f.Write(this.EnableScheduler);
 
-                long bin1 = this.StartSchedule.ToBinary();
-                long bin2 = this.Stopschedule.ToBinary();
-                f.Write(bin1);
-                f.Write(bin2);
+                f.Write(this.StartSchedule.ToBinary());
+                f.Write(this.Stopschedule.ToBinary());
                 f.Write(RunOnStartup);
                 f.Write(showIntNotification);
                 f.Write(showVideoNotification);
