@@ -15,7 +15,7 @@ namespace XDM.Net.Http {
         public HTTPClient webclient;
         public Stream stream;
         public MemoryStream memStream;
-        public HelpListener listerner;
+        public HelpListener listener;
         public Connection c;
         public bool stop;
         public String fileName;
@@ -32,7 +32,7 @@ namespace XDM.Net.Http {
             this.start = start;
             this.length = length;
             this.url = url;
-            this.listerner = l;
+            this.listener = l;
             this.c = c;
             this.fileName = fileName;
             this.info = info;
@@ -125,13 +125,13 @@ namespace XDM.Net.Http {
                     memStream.Write(buff, 0, r);
                     total += r;
                 } while (total < length);
-                if (listerner != null) {
+                if (listener != null) {
                     if (stop) {
                         this.Close();
                         return;
                     }
                     Utils.Logger.Log("HelperConnection: notifying listener");
-                    listerner.HelpComplete(this, this);
+                    listener.HelpComplete(this, this);
                 } else {
                     Utils.Logger.Log("HelperConnection: listener is null");
                 }
