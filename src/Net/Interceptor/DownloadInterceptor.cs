@@ -147,12 +147,12 @@ namespace XDM.Net.Interceptor
                     DownloadInterceptInfo info = new DownloadInterceptInfo();
                     info.url = url;
                     info.referer = referer;
-                    ArrayList cook1 = new ArrayList();
+                    ArrayList cookieList = new ArrayList();
                     if (string.IsNullOrEmpty(cookies) == false)
                     {
-                        cook1.Add(cookies);
+                        cookieList.Add(cookies);
                     }
-                    info.cookies = cook1;
+                    info.cookies = cookieList;
                     downloadManager.InterceptDownload(info, null);
                 }
                 try
@@ -306,7 +306,7 @@ namespace XDM.Net.Interceptor
             System.Console.WriteLine("Handling local request: " + url);
             if (url.Equals("/flv")||url.Equals("http://localhost:9614/flv"))
             {
-                ArrayList al = new ArrayList();
+                ArrayList links = new ArrayList();
                 while (true)
                 {
 
@@ -317,14 +317,14 @@ namespace XDM.Net.Interceptor
                     if (param.ToLower().StartsWith("link"))
                     {
                         String link = param.Substring(param.IndexOf(":") + 1);
-                        al.Add(link.Trim());
+                        links.Add(link.Trim());
                     }
                 }
-                for (int i = 0; i < al.Count; i++)
+                for (int i = 0; i < links.Count; i++)
                 {
-                    media_grabber.MediaCaptured(Utils.XDMUtils.GetFileName((String)al[i]), (String)al[i], "unknown", "unknown", "", null, new ArrayList(), false);
+                    media_grabber.MediaCaptured(Utils.XDMUtils.GetFileName((String)links[i]), (String)links[i], "unknown", "unknown", "", null, new ArrayList(), false);
                 }
-                if(al.Count >0)
+                if(links.Count >0)
                     media_grabber.ShowNotification();
            
                 WriteString(local, "HTTP/1.0 200 OK\r\nConnection: Close\r\n\r\n");
@@ -392,11 +392,11 @@ namespace XDM.Net.Interceptor
                             bool blocked = false;
                             try
                             {
-                                string host1 = new Uri(link).Host;
+                                string linkHost = new Uri(link).Host;
                                 
                                 for (int i = 0; i < BlockedSiteMgr.Blist.Count; i++)
                                 {
-                                    if (host1.Equals(BlockedSiteMgr.Blist[i]))
+                                    if (linkHost.Equals(BlockedSiteMgr.Blist[i]))
                                     {
                                         blocked = true;
                                         break;
@@ -463,7 +463,7 @@ namespace XDM.Net.Interceptor
                 string length = (string)requestHeaders["content-length"];
                 string content_type = (string)requestHeaders["content-type"];
                 string encoding = (string)requestHeaders["transfer-encoding"];
-                string conntent_enc= (string)requestHeaders["content-encoding"];
+                string content_enc= (string)requestHeaders["content-encoding"];
                 
                 if (XDMConfig.UseDefaultCredentials)
                 {
@@ -499,9 +499,9 @@ namespace XDM.Net.Interceptor
                     request.Headers["transfer-encoding"] = encoding;
                 }
 
-                if (string.IsNullOrEmpty(conntent_enc) == false)
+                if (string.IsNullOrEmpty(content_enc) == false)
                 {
-                    request.Headers["content-encoding"] = conntent_enc;
+                    request.Headers["content-encoding"] = content_enc;
                 }
 
                 if (string.IsNullOrEmpty(refer) == false)
@@ -631,8 +631,8 @@ namespace XDM.Net.Interceptor
                     StringBuilder sb = new StringBuilder();                  
                    
 
-                    string auth1 = response.Headers["www-authenticate"];
-                    string pauth1 = response.Headers["proxy-authenticate"];
+                    string wwwAuthenticate = response.Headers["www-authenticate"];
+                    string proxyAuthenticate = response.Headers["proxy-authenticate"];
 
                     sb.Append(statusLine + "\r\n");
                     if (string.IsNullOrEmpty(loc) == false)
@@ -654,13 +654,13 @@ namespace XDM.Net.Interceptor
                     {
                         sb.Append("Content-Type: " + ctype + "\r\n");
                     }
-                    if (string.IsNullOrEmpty(auth1) == false)
+                    if (string.IsNullOrEmpty(wwwAuthenticate) == false)
                     {
-                        sb.Append("www-authenticate: " + auth1 + "\r\n");
+                        sb.Append("www-authenticate: " + wwwAuthenticate + "\r\n");
                     }
-                    if (string.IsNullOrEmpty(pauth1) == false)
+                    if (string.IsNullOrEmpty(proxyAuthenticate) == false)
                     {
-                        sb.Append("proxy-authenticate: " + pauth1 + "\r\n");
+                        sb.Append("proxy-authenticate: " + proxyAuthenticate + "\r\n");
                     }
                     string[] val = response.Headers.GetValues("Set-Cookie");
                     if (val != null)
@@ -816,10 +816,10 @@ namespace XDM.Net.Interceptor
                 {
                     try
                     {
-                        int idx2 = range.IndexOf("=");
-                        if (idx2 > 0)
+                        int idx = range.IndexOf("=");
+                        if (idx > 0)
                         {
-                            string rval = range.Substring(idx2 + 1).Trim();
+                            string rval = range.Substring(idx + 1).Trim();
                             String[] p = rval.Split('-');
                             if (p.Length == 1)
                             {
@@ -941,8 +941,8 @@ namespace XDM.Net.Interceptor
                     
                     StringBuilder sb = new StringBuilder();
 
-                    string auth1 = response.Headers["www-authenticate"];
-                    string pauth1 = response.Headers["proxy-authenticate"];
+                    string wwwAuthenticate = response.Headers["www-authenticate"];
+                    string proxyAuthenticate = response.Headers["proxy-authenticate"];
 
                     sb.Append(statusLine + "\r\n");
                     if (string.IsNullOrEmpty(loc) == false)
@@ -964,12 +964,12 @@ namespace XDM.Net.Interceptor
                     {
                         sb.Append("Content-Type: " + ctype + "\r\n");
                     }
-                    if(string.IsNullOrEmpty(auth1)==false){
-                        sb.Append("www-authenticate: "+auth1+"\r\n");
+                    if(string.IsNullOrEmpty(wwwAuthenticate)==false){
+                        sb.Append("www-authenticate: "+wwwAuthenticate+"\r\n");
                     }
-                    if (string.IsNullOrEmpty(pauth1) == false)
+                    if (string.IsNullOrEmpty(proxyAuthenticate) == false)
                     {
-                        sb.Append("proxy-authenticate: " + pauth1 + "\r\n");
+                        sb.Append("proxy-authenticate: " + proxyAuthenticate + "\r\n");
                     }
                     string[] val = response.Headers.GetValues("Set-Cookie");
                     if (val != null)
@@ -1071,7 +1071,7 @@ namespace XDM.Net.Interceptor
                                         {
                                             try
                                             {
-                                                media_grabber.MediaCaptured(Utils.XDMUtils.GetFileName(url), url, ctype, (length > 0 ? Utils.XDMUtils.GetFormattedLength(length) : "") ?? "", refer, ua, localCookies, false);
+                                                media_grabber.MediaCaptured(Utils.XDMUtils.GetFileName(url), url, ctype, length > 0 ? Utils.XDMUtils.GetFormattedLength(length) : "", refer, ua, localCookies, false);
                                                 media_grabber.ShowNotification();
                                             }
                                             catch (Exception ex)
@@ -1134,12 +1134,12 @@ namespace XDM.Net.Interceptor
                             fout = new FileStream(tmpfile, FileMode.Open);
                             XDM.Net.YouTube.JSONParser parser = new XDM.Net.YouTube.JSONParser();
                             
-                                ArrayList yth = parser.List(fout);
-                                System.Console.WriteLine("TOTAL VIDEO:" + yth.Count);
-                                for (int i = 0; i < yth.Count; i++)
+                                ArrayList videos = parser.List(fout);
+                                System.Console.WriteLine("TOTAL VIDEO:" + videos.Count);
+                                for (int i = 0; i < videos.Count; i++)
                                 {
-                                    XDM.Net.YouTube.YouTubeVideoInfo yt2 = (XDM.Net.YouTube.YouTubeVideoInfo)yth[i];
-                                    media_grabber.MediaCaptured(Utils.XDMUtils.GetFileName(yt2.url), yt2.url, yt2.type, yt2.quality, url, ua, localCookies, false);
+                                    XDM.Net.YouTube.YouTubeVideoInfo video = (XDM.Net.YouTube.YouTubeVideoInfo)videos[i];
+                                    media_grabber.MediaCaptured(Utils.XDMUtils.GetFileName(video.url), video.url, video.type, video.quality, url, ua, localCookies, false);
                                 }
                                 media_grabber.ShowNotification();
                             fout.Close();
@@ -1396,11 +1396,11 @@ namespace XDM.Net.Interceptor
                 headers.Append(line + "\r\n");
                 while (true)
                 {
-                    String line2 = ReadLine(local);
-                    if (line2.Length < 1)
+                    String requestHeader = ReadLine(local);
+                    if (requestHeader.Length < 1)
                         break;
-                    System.Console.WriteLine(line2);
-                    headers.Append(line2 + "\r\n");
+                    System.Console.WriteLine(requestHeader);
+                    headers.Append(requestHeader + "\r\n");
                 }
                 headers.Append("\r\n");
 
@@ -1415,32 +1415,32 @@ namespace XDM.Net.Interceptor
 
                 //second response
                 headers = new StringBuilder();
-                String line3 = ReadLine(remote);
-                if (line3.Length < 1)
+                String statusLine = ReadLine(remote);
+                if (statusLine.Length < 1)
                 {
                     System.Console.WriteLine("Proxy returned empty status");
                     Close();
                     return;
                 }
-                headers.Append(line3 + "\r\n");
+                headers.Append(statusLine + "\r\n");
 
-                bool isOk = isOK(line3);
+                bool isOk = isOK(statusLine);
                 int contentLength = 0;
                 alive = false;
                 while (true)
                 {
-                    String line4 = ReadLine(remote);
-                    if (line4.Length < 1)
+                    String responseHeader = ReadLine(remote);
+                    if (responseHeader.Length < 1)
                         break;
-                    if (!line4.ToLower().StartsWith("content-length"))
+                    if (!responseHeader.ToLower().StartsWith("content-length"))
                     {
-                        headers.Append(line4 + "\r\n");
+                        headers.Append(responseHeader + "\r\n");
                     }
-                    int idx2 = line4.IndexOf(":");
-                    if (idx2 > 0)
+                    int idx = responseHeader.IndexOf(":");
+                    if (idx > 0)
                     {
-                        String key = line4.Substring(0, idx2).Trim().ToLower();
-                        String val = line4.Substring(idx2 + 1).Trim();
+                        String key = responseHeader.Substring(0, idx).Trim().ToLower();
+                        String val = responseHeader.Substring(idx + 1).Trim();
                         if (key.Equals("proxy-connection"))
                         {
                             if (val.ToLower().Equals("keep-alive"))
