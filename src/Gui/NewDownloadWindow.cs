@@ -347,11 +347,10 @@ namespace XDM.Gui
                     fileName = XDMUtils.CreateSafeFileName(host);
                 }
                 this.textBox2.Text = fileName;
-                string host2 = uri.Host;
 
                 // Saved credentials for the host replace user and pass only when one is found;
                 // otherwise the earlier values stay.
-                NetCredential nc = PasswordManager.GetCredential(host2);
+                NetCredential nc = PasswordManager.GetCredential(uri.Host);
                 if (nc != null)
                 {
                     this.user = nc.user;
